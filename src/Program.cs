@@ -23,7 +23,7 @@ namespace PetPos
 
         [DllImport("user32.dll")] private static extern bool SetForegroundWindow(IntPtr hWnd);
         [DllImport("user32.dll")] private static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
-        [StructLayout(LayoutKind.Sequential)]
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private struct RTL_OSVERSIONINFOEX
         {
             public uint dwOSVersionInfoSize, dwMajorVersion, dwMinorVersion, dwBuildNumber, dwPlatformId;
@@ -182,8 +182,8 @@ namespace PetPos
                         return;
                     }
                     // Exceptions thrown while creating the WebView2 control fall back to an
-                    // external browser; failures inside the async Load handler are caught there
-                    // and only show a message.
+                    // external browser; failures inside the async Load handler are caught there,
+                    // show a message and fall back the same way.
                     try { RunWindow(); }
                     catch (Exception we)
                     {
@@ -211,9 +211,9 @@ namespace PetPos
                 int stdX = wa.X + (wa.Width - windowWidth) / 2;
                 int stdY = wa.Y + (wa.Height - windowHeight) / 2;
                 form.SetBounds(stdX, stdY, windowWidth, windowHeight);
-                // Set after SetBounds, so the minimum is enforced on the already-applied bounds
-                // and also limits later user resizing.
-                form.MinimumSize = new Size(1180, 720);
+                // Set after SetBounds and capped at the applied size, so a small work area keeps
+                // the centred bounds; it also limits later user resizing.
+                form.MinimumSize = new Size(Math.Min(1180, windowWidth), Math.Min(720, windowHeight));
                 // 不用 AnimateWindow，直接显示一次即可，窗口打开瞬间完成、不闪烁。
                 form.Opacity = 1;
                 form.Refresh();
@@ -329,9 +329,13 @@ namespace PetPos
                 catch (Exception ex)
                 {
                     Log("WebView2 初始化失败: " + ex);
+                    OpenInBrowser(AppUrl());
                     MessageBox.Show("WebView2 初始化失败：" + ex.Message +
                         "\n\n请确认系统已安装 WebView2 运行时。\n日志：" + _logPath,
                         "zaldatra", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    // 服务留给浏览器用：关掉空窗口时不停它
+                    _serverProc = null;
+                    form.Close();
                 }
             };
 

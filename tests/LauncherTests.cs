@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Net;
 using System.Reflection;
@@ -7,6 +8,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Xunit;
 
 namespace PetPos.Tests
@@ -87,6 +89,15 @@ namespace PetPos.Tests
                     Assert.Contains("服务就绪: True", log);
                     Assert.DoesNotContain("WebView2 初始化失败", log);
                     Assert.True(Ready());
+                    // The resize 120 ms after showing: min(1440, 86%) x min(900, 88%), centred,
+                    // also where 86% is under the 1180 minimum (xvfb-run's 1280-wide screen).
+                    using (var form = new Form())
+                    {
+                        P.GetMethod("AnimateWindowIn", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { form });
+                        Rectangle wa = Screen.PrimaryScreen.WorkingArea;
+                        int w = Math.Min(1440, (int)(wa.Width * 0.86)), h = Math.Min(900, (int)(wa.Height * 0.88));
+                        Assert.Equal(new Rectangle(wa.X + (wa.Width - w) / 2, wa.Y + (wa.Height - h) / 2, w, h), form.Bounds);
+                    }
                 }
                 finally
                 {
@@ -120,6 +131,9 @@ namespace PetPos.Tests
             Process.Start("chmod", "+x " + script).WaitForExit();
             // The name that File.Exists sees under Mono, whose Program Files folder is empty.
             File.WriteAllText(Path.Combine(dir, @"Microsoft\Edge\Application\msedge.exe"), "");
+            string data = Path.Combine(BaseDir, "webview2-data");
+            if (Directory.Exists(data)) Directory.Delete(data, true);
+            File.WriteAllText(data, "");
             try
             {
                 using (Process app = Launch("PETPOS_BROWSER_MODE", "1", dir))
@@ -129,9 +143,21 @@ namespace PetPos.Tests
                 string args = Path.Combine(dir, "args.txt");
                 Assert.True(WaitFor(() => File.Exists(args), 10), ReadLog());
                 Assert.Equal("--app=http://127.0.0.1:8790/#/pos --window-size=1360,900", File.ReadAllText(args));
+
+                // The same path when WebView2 fails in the window's Load: here its data folder
+                // beside PetPos.exe can't be made, as a file stands there (browser mode never
+                // gets that far).
+                File.Delete(args);
+                using (Process app = Launch(null, null, dir))
+                {
+                    try { Assert.True(WaitFor(() => File.Exists(args), 30), ReadLog()); }
+                    finally { app.Kill(); }
+                }
+                Assert.Equal("--app=http://127.0.0.1:8790/#/pos --window-size=1360,900", File.ReadAllText(args));
             }
             finally
             {
+                File.Delete(data);
                 KillLoggedNode();
                 Directory.Delete(dir, true);
             }
